@@ -824,6 +824,12 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
         }
     }
 
+    /// <summary>True only for an object that is there and not destroyed; a read that throws is not alive.</summary>
+    private static bool IsAlive(UnityEngine.Object? value)
+    {
+        try { return value != null; } catch (Exception exception) { _ = exception; return false; }
+    }
+
     private static int IdOf(UnityEngine.Object? value)
     {
         if (!IsAlive(value))
