@@ -19,7 +19,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
         }
 
         /// <summary>Non-zero while the wrapper holds an object.</summary>
-        public IntPtr Pointer { get; internal set; }
+        public IntPtr Pointer { get; private set; }
 
         internal void TakeNewPointer() => Pointer = new IntPtr(++nextPointer);
 

@@ -67,6 +67,14 @@ public sealed class JobTests : IDisposable
 
     private string Label => Clone!.GetTexts()[0].text;
 
+    private TextMeshPro AddReturnText(string text)
+    {
+        var returnText = new GameObject().AddComponent<TextMeshPro>();
+        returnText.transform.parent = page.transform;
+        returnText.text = text;
+        return ((CM_PageExpeditionFail)page).m_returnToLobby_text = returnText;
+    }
+
     private void Hold(float seconds)
     {
         page.CursorWorldPosition = Host.ClonePosition(page);
@@ -93,10 +101,7 @@ public sealed class JobTests : IDisposable
     public void Observe_TracksPageRowAndAnchor_AndClearsAnEditorPlaceholder()
     {
         page = Host.CreatePage(false);
-        var returnText = new GameObject().AddComponent<TextMeshPro>();
-        returnText.transform.parent = page.transform;
-        returnText.text = "New Text";
-        ((CM_PageExpeditionFail)page).m_returnToLobby_text = returnText;
+        TextMeshPro returnText = AddReturnText("New Text");
 
         Host.RunSeconds(Host.FrameSeconds);
 
@@ -105,6 +110,25 @@ public sealed class JobTests : IDisposable
         Assert.Same(Row, observed.SourceItem);
         Assert.Equal("", returnText.text);
         Assert.Contains("Waiting for the host", observed.Anchor!.text);
+    }
+
+    [Fact]
+    public void Observe_AnchorsToTheOwnReturnText_ThenStrongWaitingCopy_ThenTheNativeRow()
+    {
+        Show();
+        TextMeshPro waiting = page.m_allItems[1].GetTexts()[0];
+        Row.SetText("Please wait");
+        Host.RunSeconds(Host.FrameSeconds);
+        Assert.Same(waiting, SettlementPageTracker.Current.Anchor);
+
+        TextMeshPro returnText = AddReturnText("Return to the lobby");
+        Host.RunSeconds(Host.FrameSeconds);
+        Assert.Same(returnText, SettlementPageTracker.Current.Anchor);
+
+        ((CM_PageExpeditionFail)page).m_returnToLobby_text = null!;
+        waiting.text = "";
+        Host.RunSeconds(Host.FrameSeconds);
+        Assert.Same(Row.GetTexts()[0], SettlementPageTracker.Current.Anchor);
     }
 
     [Fact]
