@@ -64,14 +64,14 @@ public static class Host
         return page;
     }
 
+    /// <summary>The page's native return row.</summary>
+    public static CM_Item Row(CM_PageBase page) => page is CM_PageExpeditionFail fail
+        ? fail.m_btnGoToLobby
+        : ((CM_PageExpeditionSuccess)page).m_btnLeaveExpedition;
+
     /// <summary>Where the plug-in puts its clone: 70 units below the native row.</summary>
-    public static Vector3 ClonePosition(CM_PageBase page)
-    {
-        CM_Item row = page is CM_PageExpeditionFail fail
-            ? fail.m_btnGoToLobby
-            : ((CM_PageExpeditionSuccess)page).m_btnLeaveExpedition;
-        return row.transform.position + new Vector3(0f, -70f, 0f);
-    }
+    public static Vector3 ClonePosition(CM_PageBase page) =>
+        Row(page).transform.position + new Vector3(0f, -70f, 0f);
 
     public static void RunSeconds(float seconds)
     {

@@ -56,9 +56,7 @@ public sealed class JobTests : IDisposable
         Host.RunSeconds(0.1f);
     }
 
-    private CM_Item Row => page is CM_PageExpeditionFail fail
-        ? fail.m_btnGoToLobby
-        : ((CM_PageExpeditionSuccess)page).m_btnLeaveExpedition;
+    private CM_Item Row => Host.Row(page);
 
     /// <summary>The plug-in's clone: the third row under the page, after the native row and the waiting item.</summary>
     private CM_Item? Clone => page.transform.childCount > 2
