@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace SelroTra.ReturnToLobbyAnyway
 {
-    internal static class PluginInfo
+    internal static class LegacyPluginInfo
     {
         internal const string Guid = "PribeFen.ReturnToLobbyAnyway";
         internal const string Name = "ReturnToLobbyAnyway";
@@ -18,7 +18,7 @@ namespace SelroTra.ReturnToLobbyAnyway
     }
 }
 
-[BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
+[BepInPlugin(LegacyPluginInfo.Guid, LegacyPluginInfo.Name, LegacyPluginInfo.Version)]
 public sealed class Plugin : BasePlugin
 {
     internal static ManualLogSource Logger;
