@@ -46,10 +46,10 @@ namespace SelroTra.ReturnToLobbyAnyway
         }
 
         // NoPage is routine: the button exists only on the settlement page, so its absence
-        // is not worth a warning.
+        // is not worth a warning. None means the button is shown, so nothing is hidden.
         public static bool ShouldLogWarning(HideCause cause)
         {
-            return cause != HideCause.NoPage;
+            return cause != HideCause.NoPage && cause != HideCause.None;
         }
 
         public static string Describe(HideCause cause, string placementReason)
