@@ -80,9 +80,8 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
             // it apart from a real answer.
             return SNet.IsMaster ? MasterReadResult.Master : MasterReadResult.Guest;
         }
-        catch (Exception exception)
+        catch (Exception)
         {
-            _ = exception;
             return MasterReadResult.Unknown;
         }
     }
@@ -107,9 +106,8 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
         {
             return SNet.IsOnline;
         }
-        catch (Exception exception)
+        catch (Exception)
         {
-            _ = exception;
             // A failed read yields false. In this file these two reads only feed the diagnostics
             // line.
             return false;
@@ -122,9 +120,8 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
         {
             return SNet.Lobbies != null;
         }
-        catch (Exception exception)
+        catch (Exception)
         {
-            _ = exception;
             return false;
         }
     }
@@ -146,12 +143,12 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
     // Nullable so a failed read keeps its own value and can never reach "InLobby became true".
     private static bool? SafeOnline()
     {
-        try { return SNet.IsOnline; } catch (Exception exception) { _ = exception; return null; }
+        try { return SNet.IsOnline; } catch (Exception) { return null; }
     }
 
     private static bool? SafeInLobby()
     {
-        try { return SNet.IsInLobby; } catch (Exception exception) { _ = exception; return null; }
+        try { return SNet.IsInLobby; } catch (Exception) { return null; }
     }
 
     private static LeaveSnapshot ReadLeaveSnapshot() =>
@@ -817,9 +814,8 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
         {
             return "(" + position.x + "," + position.y + "," + position.z + ")";
         }
-        catch (Exception exception)
+        catch (Exception)
         {
-            _ = exception;
             return "unreadable";
         }
     }
@@ -827,7 +823,7 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
     /// <summary>True only for an object that is there and not destroyed; a read that throws is not alive.</summary>
     private static bool IsAlive(UnityEngine.Object? value)
     {
-        try { return value != null; } catch (Exception exception) { _ = exception; return false; }
+        try { return value != null; } catch (Exception) { return false; }
     }
 
     private static int IdOf(UnityEngine.Object? value)
@@ -837,7 +833,7 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
             return 0;
         }
 
-        try { return value!.GetInstanceID(); } catch (Exception exception) { _ = exception; return 0; }
+        try { return value!.GetInstanceID(); } catch (Exception) { return 0; }
     }
 
     private void Report(
