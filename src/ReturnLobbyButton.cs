@@ -401,7 +401,7 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
             // The delegate and its Il2Cpp wrapper are kept in fields while the clone holds the
             // callback. DestroyButton detaches the callback before it clears the fields.
             managedPress = OnNativeButtonPressed;
-            pressCallback = (Il2CppSystem.Action<int>)managedPress;
+            pressCallback = managedPress;
             item.SetOnBtnPressCallback(pressCallback);
 
             bool collider = EnableCollider(item);
@@ -800,7 +800,7 @@ public sealed partial class ReturnLobbyButton : MonoBehaviour
     {
         try
         {
-            return item == null ? "none" : ((Behaviour)item).enabled.ToString();
+            return item == null ? "none" : item.enabled.ToString();
         }
         catch (Exception exception)
         {
