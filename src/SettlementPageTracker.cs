@@ -153,8 +153,7 @@ internal static class SettlementPageTracker
 
         // m_isActive is reported separately. Presence, and therefore Visible, rests only on
         // isActiveAndEnabled and activeInHierarchy.
-        var activeFlag = false;
-        var activeFlagRead = TryReadActiveFlag(page, out activeFlag);
+        var activeFlagRead = TryReadActiveFlag(page, out var activeFlag);
         return new PageProbe(presence, activeAndEnabled, activeInHierarchy, activeFlag, activeFlagRead);
     }
 
@@ -382,12 +381,12 @@ internal static class SettlementPageTracker
         var written = 0;
         try
         {
-            var unknownItems = page.m_allItems;
-            if (unknownItems is not null)
+            var allItems = page.m_allItems;
+            if (allItems is not null)
             {
-                for (var i = 0; i < unknownItems.Length && written < limit; i++)
+                for (var i = 0; i < allItems.Length && written < limit; i++)
                 {
-                    var item = unknownItems[i]?.TryCast<CM_Item>();
+                    var item = allItems[i]?.TryCast<CM_Item>();
                     if (item == null)
                         continue;
                     var texts = item.GetTexts();
@@ -684,8 +683,6 @@ internal static class SettlementPageTracker
         if (!PageGate.ShouldEmit(key))
             return;
 
-        var interaction = state;
-
         var sb = new System.Text.StringBuilder("[DIAG] settlement page observed: ");
         sb.Append(observation.PageLabel)
           .Append(" activeAndEnabled=").Append(observation.ActiveAndEnabled)
@@ -694,7 +691,7 @@ internal static class SettlementPageTracker
           .Append(" items=").Append(observation.ItemCount)
           .Append(" anchor=").Append(observation.AnchorSource)
           .Append(" source=").Append(observation.SourceLabel)
-          .Append(" state=").Append(interaction)
+          .Append(" state=").Append(state)
           .Append(" online=").Append(ReturnLobbyButton.IsOnline())
           .Append(" master=").Append(ReturnLobbyButton.IsMaster());
         if (observation.HideReason.Length > 0)
