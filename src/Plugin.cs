@@ -7,14 +7,14 @@ using UnityEngine;
 
 namespace SelroTra.ReturnToLobbyAnyway;
 
-[BepInPlugin(PluginGuid, "ReturnToLobbyAnyway", "1.0.5")]
+[BepInPlugin(PluginGuid, PluginInfo.Name, PluginInfo.Version)]
 public sealed class Plugin : BasePlugin
 {
     /// <summary>
     /// This id is also the Harmony instance id, and DescribePatches counts patches by it as owner.
     /// Changing it changes which patches are reported as this plugin's.
     /// </summary>
-    private const string PluginGuid = "PribeFen.ReturnToLobbyAnyway";
+    private const string PluginGuid = PluginInfo.Guid;
 
     internal static BepInEx.Logging.ManualLogSource Logger = null!;
     // Simplified Chinese is the default button copy; English stays selectable.
