@@ -39,7 +39,7 @@ public sealed class Plugin : BasePlugin
         // whole session.
         AddComponent<ReturnLobbyButton>();
 
-        var harmony = new Harmony(PluginInfo.Guid);
+        var harmony = new Harmony(LegacyPluginInfo.Guid);
         // PatchAll applies the Harmony patch classes in this assembly, including the two
         // settlement Update postfixes.
         harmony.PatchAll();
